@@ -26,7 +26,7 @@ namespace Torritix.GalveVex.Plugins
         };
 
         // those devices are supported by this plugin, for device arrival/removal notification
-        private readonly List<(Guid classGuid, string pathPattern)> _supporedDeviceList = new()
+        private readonly List<(Guid classGuid, string pathPattern)> _supportedDeviceList = new()
         {
             (GUID_HID, @"HID\VID_413C&PID_B06E"),
         };
@@ -54,7 +54,7 @@ namespace Torritix.GalveVex.Plugins
                 return;
             }
 
-            if (!_classNameMap.TryGetValue(e.ClassId, out var classGuid))
+            if (!_classNameMap.TryGetValue(e.ClassId, out var className))
             {
                 _log.Error($"internal error").Debug($"received unexpected class Guid: {e.ClassId}");
                 return;
@@ -67,7 +67,7 @@ namespace Torritix.GalveVex.Plugins
             DockStateEvent ds = new()
             {
                 DeviceClassGuid = e.ClassId.ToString(),
-                DeviceClass = classGuid,
+                DeviceClass = className,
                 DevicePath = e.DeviceName.ToUpper(),
                 StateType = isReady ? DockStateEvent.Types.DockStateType.Connected : DockStateEvent.Types.DockStateType.Disconnected,
                 Timestamp = Timestamp.FromDateTime(e.OccurrenceTime),
@@ -199,29 +199,29 @@ namespace Torritix.GalveVex.Plugins
 
         private void Event_StartUp()
         {
-            DeviceChangeEvent.UserArgument argument = new(_supporedDeviceList.Select(dev =>
+            DeviceChangeEvent.UserArgument argument = new(_supportedDeviceList.Select(dev =>
             (
                 dev.classGuid,
                 new Func<string, bool>(rawName => IsMatchedDevice(rawName, dev.pathPattern))
             )).ToList());
 
-            string howBad = null;
+            string? step = null;
             try
             {
-                howBad = "finding SNS";
+                step = "finding SNS";
                 var sns = _agent.PluginManager.FindPlugin<ISystemNotificationSupport>() ??
                     throw new PluginNotReadyException("plugin of ISystemNotificationSupport is not found");
 
-                howBad = "subscribe for DeviceChangeEvent";
+                step = "subscribe for DeviceChangeEvent";
                 _dockEventListener = sns.GetEventListener<DeviceChangeEvent>(OnDeviceEvent, argument);
 
-                howBad = "subscribe for SuspendResumeNotificationEvent";
+                step = "subscribe for SuspendResumeNotificationEvent";
                 _resumeEventListener = sns.GetEventListener<SuspendResumeNotificationEvent>(OnResume);
                 _resumeEventListener.SetDelayInterval(TimeSpan.FromSeconds(20));
             }
             catch (Exception e)
             {
-                _log.Error($"DockCollector: failed to {howBad}").Debug(e);
+                _log.Error($"DockCollector: failed to {step}").Debug(e);
             }
 
             _dockEventListener?.RunAsync();

@@ -93,20 +93,20 @@ namespace Torritix.GalveVex.Plugins
             {
                 try
                 {
-                    var results = _dockDiagWrapper.GetConfiguration() ?? throw new DtpException("GetConfiguration() returned null");
-                    var lineList = results.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                    var configuration = _dockDiagWrapper.GetConfiguration() ?? throw new DtpException("GetConfiguration() returned null");
+                    var lineList = configuration.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
                     foreach (var line in lineList)
                     {
-                        var tempLineList = line.Split(',')
+                        var fields = line.Split(',')
                             .Select(s => s.Trim()).ToArray();
 
-                        if (tempLineList.Length != 3 || string.IsNullOrWhiteSpace(tempLineList[1]))
+                        if (fields.Length != 3 || string.IsNullOrWhiteSpace(fields[1]))
                         {
                             _log.Error("invalid dock configure string").Debug("dock configure string: " + line);
                             continue;
                         }
 
-                        var serviceTag = tempLineList[1];
+                        var serviceTag = fields[1];
                         // enumerate the module of specific serviceTag
                         _dockDiagWrapper.Enumerate(serviceTag);
 
@@ -120,19 +120,19 @@ namespace Torritix.GalveVex.Plugins
 
                         var moduleType = (uint)_dockDiagWrapper.GetModuleType(serviceTag);
 
-                        DockInfo docInfo = new()
+                        DockInfo dockInfo = new()
                         {
                             Description = "Dock",
-                            MarketingName = !string.IsNullOrWhiteSpace(tempLineList[0]) ? tempLineList[0] : _dockDiagWrapper.GetMarketingName(serviceTag),
+                            MarketingName = !string.IsNullOrWhiteSpace(fields[0]) ? fields[0] : _dockDiagWrapper.GetMarketingName(serviceTag),
                             FirmwareVersion = _dockDiagWrapper.GetFirmwareVersion(serviceTag),
                             DevicePath = devicePath,
                             ServiceTag = serviceTag,
                             ModuleType = moduleType,
                             ModuleTypeName = ModuleTypeNames.TryGetValue(moduleType, out var v) ? v : null
                         };
-                        docInfo.Capability.Add("Dock");
+                        dockInfo.Capability.Add("Dock");
 
-                        ret.Add((new ItemId("Dock_" + devicePath), docInfo, DateTimeOffset.UtcNow));
+                        ret.Add((new ItemId("Dock_" + devicePath), dockInfo, DateTimeOffset.UtcNow));
                     }
                 }
                 catch (Exception e)
