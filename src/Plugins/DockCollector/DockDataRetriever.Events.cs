@@ -50,13 +50,13 @@ namespace Torritix.GalveVex.Plugins
             // it up here to make sure.
             if (e.Type != DeviceChangeEvent.EventType.Arrival && e.Type != DeviceChangeEvent.EventType.Removal)
             {
-                _log.Error($"internal error").Debug($"check the definition of DeviceChangeEvent.EventType");
+                _log.Error("internal error").Debug("check the definition of DeviceChangeEvent.EventType");
                 return;
             }
 
             if (!_classNameMap.TryGetValue(e.ClassId, out var className))
             {
-                _log.Error($"internal error").Debug($"received unexpected class Guid: {e.ClassId}");
+                _log.Error("internal error").Debug($"received unexpected class Guid: {e.ClassId}");
                 return;
             }
 
@@ -269,7 +269,7 @@ namespace Torritix.GalveVex.Plugins
             //for HID class, all we need to check is the VID & PID part
             if (parts.Length < 2)
             {
-                _log.Error($"invalid device name").Debug("device name: " + rawName);
+                _log.Error("invalid device name").Debug("device name: " + rawName);
                 return false;
             }
 
