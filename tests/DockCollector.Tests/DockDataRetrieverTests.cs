@@ -60,7 +60,7 @@ public class DockDataRetrieverTests
     }
 
     [Fact]
-    public void J1_GetAllDockData_ReportsEachDock()
+    public void GetAllDockData_ReportsEachDock()
     {
         var docks = Retriever(DockA, DockB).GetAllDockData();
 
@@ -72,7 +72,7 @@ public class DockDataRetrieverTests
     }
 
     [Fact]
-    public void J2_StartUp_SubscribesToDockDevicesThroughSns()
+    public void StartUp_SubscribesToDockDevicesThroughSns()
     {
         Retriever(DockA).StartUp();
 
@@ -83,7 +83,7 @@ public class DockDataRetrieverTests
     }
 
     [Fact]
-    public void J3_ArrivalAndRemoval_RaiseConnectedAndDisconnected()
+    public void ArrivalAndRemoval_RaiseConnectedAndDisconnected()
     {
         Retriever().StartUp();
 
@@ -97,7 +97,7 @@ public class DockDataRetrieverTests
     }
 
     [Fact]
-    public void J4_Resume_ReportsDocksThatCameAndWentWhileAsleep()
+    public void Resume_ReportsDocksThatCameAndWentWhileAsleep()
     {
         Retriever(DockA).StartUp();
         Thread.Sleep(1000);
@@ -112,7 +112,7 @@ public class DockDataRetrieverTests
     }
 
     [Fact]
-    public void J5_StartUp_ReportsConnectedDocksPresentAfterTenSeconds()
+    public void StartUp_ReportsConnectedDocksPresentAfterTenSeconds()
     {
         Retriever(DockA).StartUp();
 
@@ -122,7 +122,7 @@ public class DockDataRetrieverTests
     }
 
     [Fact]
-    public void J6_CloseDown_StopsDeviceNotifications()
+    public void CloseDown_StopsDeviceNotifications()
     {
         var retriever = Retriever();
         retriever.StartUp();
